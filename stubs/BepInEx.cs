@@ -9,25 +9,23 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; } = GUID;
-        public string Name { get; } = Name;
-        public string Version { get; } = Version;
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+        public string Name { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags) : Attribute
+    public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; } = DependencyGUID;
-        public DependencyFlags Flags { get; } = Flags;
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInProcess(string ProcessName) : Attribute
+    public sealed class BepInProcess : Attribute
     {
-        public string ProcessName { get; } = ProcessName;
+        public BepInProcess(string ProcessName) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -48,15 +46,12 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            new(section, key, defaultValue, description);
+            new() { Value = defaultValue };
     }
 
-    public sealed class ConfigEntry<T>(string section, string key, T defaultValue, string description)
+    public sealed class ConfigEntry<T>
     {
-        public string Section { get; } = section;
-        public string Key { get; } = key;
-        public string Description { get; } = description;
-        public T Value { get; set; } = defaultValue;
+        public T Value { get; set; }
     }
 }
 
