@@ -149,8 +149,6 @@ public sealed class CardInfo : MonoBehaviour
     public string cardName;
     public string cardDestription;
     public bool allowMultiple;
-    public Rarity rarity;
-    public CardInfoStat[] cardStats;
 }
 
 public sealed class CardInfoStat

@@ -31,10 +31,7 @@ namespace UnboundLib
             Console.WriteLine("[Popup] " + message);
         }
     }
-}
 
-namespace UnboundLib
-{
     public static class NetworkingManager
     {
         public static readonly Dictionary<string, Action<object[]>> Handlers = new();
@@ -133,8 +130,6 @@ namespace UnboundLib.Cards
             var custom = card.AddComponent<T>();
             info.cardName = custom.GetTitle();
             info.cardDestription = custom.GetDescription();
-            info.rarity = custom.GetRarity();
-            info.cardStats = custom.GetStats();
             custom.SetupCard(info, gun, cardStats, statModifiers, block);
             Built.Add(info);
             callback?.Invoke(info);
