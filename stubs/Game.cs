@@ -1,6 +1,6 @@
 // Stand-in for the host game's own classes that the plug-in uses. Each does the plain game rule its
-// patched methods stand for: damage lowers health and kills at 0, a block starts a short block, a
-// silence counts down, a reflection bounces a bullet, a pick offers the deck.
+// patched methods stand for: damage lowers health and the next frame kills at 0, a block starts a
+// short block, a silence counts down, a reflection bounces a bullet, a pick offers the deck.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -214,7 +214,7 @@ public sealed class HealthHandler : MonoBehaviour
 {
     private CharacterData Data => GetComponent<CharacterData>();
 
-    /// <summary>Lowers health unless blocked, and kills at 0.</summary>
+    /// <summary>Lowers health unless blocked; the death at 0 comes in the frame update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoDamage(Vector2 damage, Vector2 position, Color blinkColor, GameObject damagingWeapon = null, Player damagingPlayer = null, bool healthRemoval = false, bool lethal = true, bool ignoreBlock = false)
     {
@@ -223,7 +223,11 @@ public sealed class HealthHandler : MonoBehaviour
         if (data.dead || (!ignoreBlock && block != null && block.IsBlocking())) return;
         data.lastSourceOfDamage = damagingPlayer;
         data.health -= damage.magnitude;
-        if (data.health <= 0f && lethal) RPCA_Die(damage);
+    }
+
+    private void Update()
+    {
+        if (!Data.dead && Data.health <= 0f) RPCA_Die(default);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,6 @@
 using System.Linq;
 using UnboundLib.Cards;
+using UnityEngine;
 using Xunit;
 
 namespace IxdaNo.Tests;
@@ -12,12 +13,16 @@ public class RewardTests : PluginTest
     public void Every_second_counted_kill_earns_a_pick_from_the_reward_cards_after_the_normal_pick()
     {
         LoqSettings.KillsPerReward.Value = 2;
-        Player killer = Spawn(), first = Spawn(), second = Spawn();
+        Player killer = Spawn(), other = Spawn(), first = Spawn(), second = Spawn();
         Hit(first, 60f, killer);
-        Hit(first, 40f, killer);
+        first.GetComponent<HealthHandler>().RPCA_Die_Phoenix(default);
         Assert.Equal(0, Rewards());
-        Hit(second, 60f, killer);
-        second.GetComponent<HealthHandler>().RPCA_Die_Phoenix(default);
+        // The killing blow takes the killer's share from 45 to 75 of 100.
+        Hit(second, 45f, killer);
+        Hit(second, 25f, other);
+        Hit(second, 30f, killer);
+        Engine.Step(0.01f);
+        Assert.True(second.data.dead);
         Assert.Equal(killer.playerID, Sent(Plugin.RewardEvent).Single().Data[0]);
 
         var choice = PickPhase();
@@ -42,6 +47,8 @@ public class RewardTests : PluginTest
         Hit(d, 40f, null);
         Hit(a, 60f, Spawn());
         Hit(a, 40f, a);
+        Engine.Step(0.01f);
+        Assert.True(new[] { b, c, d, a }.All(p => p.data.dead));
         Assert.Equal(0, Rewards());
     }
 
