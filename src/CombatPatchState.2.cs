@@ -431,8 +431,13 @@ namespace IxdaNo
             int limit=Mathf.Clamp(LoqSettings.EffectiveBulletBounceLimit,0,50);
             ProjectileHit projectile=__instance.GetComponentInParent<ProjectileHit>();
             ProjectileBounceCounter counter=projectile!=null?projectile.GetComponent<ProjectileBounceCounter>():null;
-            // Screen-edge bounces share the same counter as reflections but do not increase it.
-            if((counter==null&&limit>0)||(counter!=null&&counter.Count<limit))return true;
+            // Screen-edge bounces share the same counter as reflections and add to it.
+            if((counter==null&&limit>0)||(counter!=null&&counter.Count<limit))
+            {
+                if(counter==null&&projectile!=null)counter=projectile.gameObject.AddComponent<ProjectileBounceCounter>();
+                if(counter!=null)counter.Count++;
+                return true;
+            }
             // Networked projectiles are destroyed over the network by their owner only; other
             // clients leave them for the owner's destroy.
             if(projectile!=null&&projectile.view!=null){if(projectile.view.IsMine)PhotonNetwork.Destroy(projectile.gameObject);}

@@ -3,7 +3,7 @@
  * patches use the rolling state in CombatPatchState and measure time on unscaled time, with
  * 10-second windows. The damage patch scales damage between teammates and brackets each hit with
  * KillTracking calls, and both death paths report to KillTracking. Bounce patches count
- * reflections per projectile and stop further bounces or remove the projectile at the limit. The
+ * reflections and screen-edge bounces per projectile and stop further bounces or remove the projectile at the limit. The
  * pick patch wraps the card-pick coroutine so pending rewards are handled.
  */
 using HarmonyLib;
@@ -145,9 +145,14 @@ namespace IxdaNo
             int limit = Mathf.Clamp(LoqSettings.EffectiveBulletBounceLimit, 0, 50);
             ProjectileHit hit = __instance.GetComponentInParent<ProjectileHit>();
             ProjectileBounceCounter counter = hit != null ? hit.GetComponent<ProjectileBounceCounter>() : null;
-            // Uses the same limit rule as ray reflections, reading the counter on the parent
+            // Uses the same limit rule as ray reflections, adding to the counter on the parent
             // projectile.
-            if (counter != null && counter.Count < limit || counter == null && limit > 0) return true;
+            if (counter != null && counter.Count < limit || counter == null && limit > 0)
+            {
+                if (counter == null && hit != null) counter = hit.gameObject.AddComponent<ProjectileBounceCounter>();
+                if (counter != null) counter.Count += 1;
+                return true;
+            }
             // A networked projectile is destroyed only by its owner through Photon; a projectile
             // without a view is destroyed locally.
             if (hit != null && hit.view != null) { if (hit.view.IsMine) PhotonNetwork.Destroy(hit.gameObject); }

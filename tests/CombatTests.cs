@@ -127,6 +127,10 @@ public class CombatTests : PluginTest
         var remote = BounceTwice(false);
         Assert.True(remote != null);
         Assert.Equal(-1f, remote.GetComponent<MoveTransform>().velocity.x);
+        var edgeOnly = Bullet(true);
+        edgeOnly.transform.GetComponentInChildren<ScreenEdgeBounce>().DoHit();
+        edgeOnly.transform.GetComponentInChildren<ScreenEdgeBounce>().DoHit();
+        Assert.True(edgeOnly == null);
     }
 
     [Fact]
