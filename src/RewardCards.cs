@@ -92,20 +92,20 @@ static class RewardCards
     };
 
     /// <summary>
-    /// These numbers must match the constants in RefreshCard. For example, "0.#" prints 15 as "15",
+    /// The numbers are the LoqSettings constants that RefreshCard applies. For example, "0.#" prints 15 as "15",
     /// and "0.##" prints 0.35 as "0.35".
     /// </summary>
     internal static string Description(RewardKind kind) => kind switch
     {
-        RewardKind.Damage => "Increase damage by " + 15f.ToString("0.#") + "%.",
-        RewardKind.Speed => "Increase movement speed by " + 15f.ToString("0.#") + "%.",
-        RewardKind.Health => "Increase maximum health by " + 20f.ToString("0.#") + "%.",
-        RewardKind.AttackSpeed => "Increase attack speed by " + 25f.ToString("0.#") + "%.",
-        RewardKind.ReloadSpeed => "Reload " + 15f.ToString("0.#") + "% faster.",
-        RewardKind.Ammo => "Gain " + 1 + " ammo.",
-        RewardKind.Regeneration => "Regenerate " + 3f.ToString("0.##") + " health per second.",
-        RewardKind.BlockCooldown => "Reduce block cooldown by " + 0.35f.ToString("0.##") + " seconds.",
-        _ => "Increase bullet speed by " + 20f.ToString("0.#") + "%."
+        RewardKind.Damage => "Increase damage by " + LoqSettings.DamageBuff.ToString("0.#") + "%.",
+        RewardKind.Speed => "Increase movement speed by " + LoqSettings.SpeedBuff.ToString("0.#") + "%.",
+        RewardKind.Health => "Increase maximum health by " + LoqSettings.HealthBuff.ToString("0.#") + "%.",
+        RewardKind.AttackSpeed => "Increase attack speed by " + LoqSettings.AttackSpeedBuff.ToString("0.#") + "%.",
+        RewardKind.ReloadSpeed => "Reload " + LoqSettings.ReloadSpeedBuff.ToString("0.#") + "% faster.",
+        RewardKind.Ammo => "Gain " + LoqSettings.AmmoBuff + " ammo.",
+        RewardKind.Regeneration => "Regenerate " + LoqSettings.RegenBuff.ToString("0.##") + " health per second.",
+        RewardKind.BlockCooldown => "Reduce block cooldown by " + LoqSettings.BlockCooldownBuff.ToString("0.##") + " seconds.",
+        _ => "Increase bullet speed by " + LoqSettings.BulletSpeedBuff.ToString("0.#") + "%."
     };
 
     internal static IEnumerator ShowRewardChoice(int playerId)
@@ -166,34 +166,34 @@ static class RewardCards
         switch (kind)
         {
             case RewardKind.Damage when gun != null:
-                gun.damage = 1f + Percent(15f);
+                gun.damage = 1f + Percent(LoqSettings.DamageBuff);
                 break;
             case RewardKind.Speed when stats != null:
-                stats.movementSpeed = 1f + Percent(15f);
+                stats.movementSpeed = 1f + Percent(LoqSettings.SpeedBuff);
                 break;
             case RewardKind.Health when stats != null:
-                stats.health = 1f + Percent(20f);
+                stats.health = 1f + Percent(LoqSettings.HealthBuff);
                 break;
             case RewardKind.AttackSpeed when gun != null:
-                gun.attackSpeed = 1f + Percent(25f);
+                gun.attackSpeed = 1f + Percent(LoqSettings.AttackSpeedBuff);
                 break;
             case RewardKind.ReloadSpeed when gun != null:
                 // Reload time is divided rather than reduced: 1 / 1.15 ≈ 0.87, a 15% higher reload
                 // rate.
-                gun.reloadTime = 1f / (1f + Percent(15f));
+                gun.reloadTime = 1f / (1f + Percent(LoqSettings.ReloadSpeedBuff));
                 break;
             case RewardKind.Ammo when gun != null:
-                gun.ammo = Mathf.Max(0, 1);
+                gun.ammo = Mathf.Max(0, LoqSettings.AmmoBuff);
                 break;
             case RewardKind.Regeneration when stats != null:
-                stats.regen = Mathf.Max(0f, 3f);
+                stats.regen = Mathf.Max(0f, LoqSettings.RegenBuff);
                 break;
             case RewardKind.BlockCooldown when block != null:
                 // A negative added cooldown shortens blocking; the value comes to -0.35 seconds.
-                block.cdAdd = -Mathf.Max(0f, 0.35f);
+                block.cdAdd = -Mathf.Max(0f, LoqSettings.BlockCooldownBuff);
                 break;
             case RewardKind.BulletSpeed when gun != null:
-                gun.projectileSpeed = 1f + Percent(20f);
+                gun.projectileSpeed = 1f + Percent(LoqSettings.BulletSpeedBuff);
                 break;
         }
     }
