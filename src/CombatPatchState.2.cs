@@ -152,12 +152,12 @@ namespace IxdaNo
         {
             if(!Plugin.IsAuthority||!Plugin.HasEnoughPlayers||health==null)return;
             Player victim=health.GetComponent<Player>();
-            if(victim==null||victim.data==null||!DamageByVictim.TryGetValue(victim.playerID, out Dictionary<int,DamageShare> docket))return;
+            if(victim==null||victim.data==null||!DamageByVictim.TryGetValue(victim.playerID, out Dictionary<int,DamageShare> byAttacker))return;
             Player killer=victim.data.lastSourceOfDamage;
             // Deaths with no killer or by self-damage clear the victim's record without counting a
             // kill.
             if(killer==null||killer.playerID==victim.playerID){DamageByVictim.Remove(victim.playerID);return;}
-            if(docket.TryGetValue(killer.playerID, out DamageShare share))
+            if(byAttacker.TryGetValue(killer.playerID, out DamageShare share))
             {
                 float threshold=Mathf.Max(0f,LoqSettings.EffectiveDamageThresholdPercent)/100f;
                 // The killer's damage must exceed the threshold share of max health; e.g. at 30
