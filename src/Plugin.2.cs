@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using InControl;
 using Photon.Pun;
 using UnboundLib;
 using UnityEngine;
@@ -172,7 +171,7 @@ public sealed class Plugin : BaseUnityPlugin
 
         dummySpawnInProgress = true;
         var playerCountBefore = PlayerManager.instance.players.Count;
-        yield return assigner.StartCoroutine(assigner.CreatePlayer((InputDevice)null, true));
+        yield return assigner.StartCoroutine(assigner.CreatePlayer(null, true));
 
         var wait = 0f;
         while (PlayerManager.instance.players.Count <= playerCountBefore && wait < 5f)
