@@ -29,8 +29,8 @@ namespace IxdaNo
             float now = Time.unscaledTime; CombatPatchState.BlockState state = CombatPatchState.ForBlock(player.playerID); state.Blocks.Prune(now, 10f); state.Effects.Prune(now, 10f);
             // A default, first, cooldown-setting block is always allowed, but it is still recorded
             // so it uses up room in both windows.
-            bool sonoranBlock = firstBlock && !dontSetCD && triggerType == BlockTrigger.BlockTriggerType.Default && !onlyBlockEffects;
-            if (sonoranBlock) { state.Blocks.Add(now); state.Effects.Add(now); return true; }
+            bool defaultFirstBlock = firstBlock && !dontSetCD && triggerType == BlockTrigger.BlockTriggerType.Default && !onlyBlockEffects;
+            if (defaultFirstBlock) { state.Blocks.Add(now); state.Effects.Add(now); return true; }
             // Any other block, such as a triggered or effects-only one, is skipped on this client
             // if there were already 4 blocks or 5 effects in the last 10 seconds.
             if (!state.Blocks.CanAdd(now, 4, 10f) || !state.Effects.CanAdd(now, 5, 10f)) return false;
@@ -164,9 +164,9 @@ namespace IxdaNo
     {
         private static void Postfix(ref System.Collections.IEnumerator __result)
         {
-            // The UnityEngine.Object cast uses Unity's null check, which also treats a destroyed
-            // plugin as null, so the pick then runs unwrapped.
-            if ((UnityEngine.Object)Plugin.Instance != (UnityEngine.Object)null)
+            // Unity's null check also treats a destroyed plugin as null, so the pick then runs
+            // unwrapped.
+            if (Plugin.Instance != null)
                 __result = Plugin.Instance.ContinueCardPickWithPendingRewards(__result);
         }
     }
